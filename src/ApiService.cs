@@ -1022,7 +1022,7 @@ namespace ZpsCOMLib
                 });
             }
 
-            var url = "https://cloud-api.example/Reporting/v1/Services/ErrorReporting.svc";
+            var url = Environment.GetEnvironmentVariable("ZPS_ERROR_REPORTING_URL") ?? "https://cloud-api.example/Reporting/v1/Services/ErrorReporting.svc";
             // Sending happens on a pool thread so the caller does not wait on the network. A
             // Disabled reply or any send failure turns reporting off for the rest of the process.
             ThreadPool.QueueUserWorkItem((_) =>
