@@ -842,9 +842,9 @@ namespace ZpsCOMLib
                     };
                     try
                     {
-                        // The + 2 skips ": ". If there is no ':', IndexOf returns -1 and the whole
-                        // line becomes the message.
-                        sample.Exception.Message = lines[0].Substring(lines[0].IndexOf(':') + 2);
+                        // The + 2 skips ": ". If there is no ':', the whole line becomes the
+                        // message.
+                        sample.Exception.Message = lines[0].IndexOf(':') < 0 ? lines[0] : lines[0].Substring(lines[0].IndexOf(':') + 2);
                     }
                     catch { }
                     try

@@ -39,19 +39,17 @@ namespace System.ServiceModel
         public override IChannelFactory<TChannel> BuildChannelFactory<TChannel>(BindingContext context)
         {
             var encoding = context.BindingParameters.Find<MessageEncodingBindingElement>() ?? PipeFraming.CreateEncodingElement();
-            return (IChannelFactory<TChannel>)new PipeChannelFactory(context.Binding, encoding.CreateMessageEncoderFactory().Encoder, MaxReceivedMessageSize);
+            return (IChannelFactory<TChannel>)new PipeChannelFactory(context.Binding, encoding.CreateMessageEncoderFactory().Encoder);
         }
     }
 
     class PipeChannelFactory : ChannelFactoryBase<IRequestChannel>
     {
         public readonly MessageEncoder Encoder;
-        public readonly long MaxReceivedMessageSize;
 
-        public PipeChannelFactory(IDefaultCommunicationTimeouts timeouts, MessageEncoder encoder, long maxReceivedMessageSize) : base(timeouts)
+        public PipeChannelFactory(IDefaultCommunicationTimeouts timeouts, MessageEncoder encoder) : base(timeouts)
         {
             Encoder = encoder;
-            MaxReceivedMessageSize = maxReceivedMessageSize;
         }
 
         protected override IRequestChannel OnCreateChannel(EndpointAddress address, Uri via) => new PipeRequestChannel(this, address, via);
