@@ -141,7 +141,7 @@ namespace WcfServiceLibrary
             return node.IsFolder ? throw new Failure(ErrorCode.NotAllowed, "Not a file: /" + string.Join("/", path)) : node;
         }
 
-        Node Image(string[] path, FileType type = FileType.Image)
+        Node FileOfType(string[] path, FileType type = FileType.Image)
         {
             var node = File(path);
             return node.FileType == type ? node : throw new Failure(ErrorCode.NotAllowed, string.Format("Not of type {0}: {1}", type, node.Name));
@@ -257,7 +257,7 @@ namespace WcfServiceLibrary
 
         object WriteStream(string[] path, string name, byte[] bytes, FileType? type = null)
         {
-            var node = type.HasValue ? Image(path, type.Value) : File(path);
+            var node = type.HasValue ? FileOfType(path, type.Value) : File(path);
             node.Streams[name ?? ""] = bytes;
             node.Version++;
             node.ModifyTime = DateTime.UtcNow;
@@ -427,7 +427,7 @@ namespace WcfServiceLibrary
 
         public Response UpdateImage(string[] path, RotateFlipType rotateFlip, bool isAdobeRgb) => Call<Response, object>(true, () =>
         {
-            var node = Image(path);
+            var node = FileOfType(path);
             node.RotateFlip = rotateFlip;
             node.IsAdobeRgb = isAdobeRgb;
             return WriteStream(path, "", node.Streams[""]);
@@ -585,20 +585,20 @@ namespace WcfServiceLibrary
             Call<ResponseOfstring, string>(false, () => ServePipe(ReadStream(path, name)));
 
         public ResponseOfstring Pipe_GetImage(string[] path, int maxWidth, int maxHeight) =>
-            Call<ResponseOfstring, string>(false, () => ServePipe(Image(path).Streams[""]));
+            Call<ResponseOfstring, string>(false, () => ServePipe(FileOfType(path).Streams[""]));
 
         public ResponseOfbase64Binary GetFileStream(string[] path, string name) =>
             Call<ResponseOfbase64Binary, byte[]>(false, () => ReadStream(path, name));
 
         public ResponseOfbase64Binary GetImage(string[] path, int maxWidth, int maxHeight) =>
-            Call<ResponseOfbase64Binary, byte[]>(false, () => Image(path).Streams[""]);
+            Call<ResponseOfbase64Binary, byte[]>(false, () => FileOfType(path).Streams[""]);
 
         public ResponseOfbase64Binary GetIconStream(string id) => Call<ResponseOfbase64Binary, byte[]>(false, () =>
             new[] { "folder", "unknown", "image", "video" }.Contains(id) ? blankIcon : throw new Failure(ErrorCode.NotFound, "No icon: " + id));
 
         public ResponseOfVideo3lbZ_Slvs GetVideo(string[] path) => Call<ResponseOfVideo3lbZ_Slvs, Video>(false, () =>
         {
-            var node = Image(path, FileType.Video);
+            var node = FileOfType(path, FileType.Video);
             return new Video()
             {
                 Status = VideoState.Ready,
