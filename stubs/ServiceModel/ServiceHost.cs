@@ -54,11 +54,16 @@ namespace System.ServiceModel
         async Task ServePipe(string name)
         {
             var encoder = PipeFraming.CreateEncodingElement().CreateMessageEncoderFactory().Encoder;
+            Func<NamedPipeServerStream> listen = () => new NamedPipeServerStream(name, PipeDirection.InOut,
+                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            var next = listen();
             while (true)
             {
-                var pipe = new NamedPipeServerStream(name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
-                await pipe.WaitForConnectionAsync();
+                await next.WaitForConnectionAsync();
+                var pipe = next;
+                // The next instance is made before the connected one can close: the pipe goes away
+                // while no instance holds it.
+                next = listen();
                 _ = Task.Run(() =>
                 {
                     using (pipe)
