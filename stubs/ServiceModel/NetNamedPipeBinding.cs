@@ -38,7 +38,8 @@ namespace System.ServiceModel
 
         public override IChannelFactory<TChannel> BuildChannelFactory<TChannel>(BindingContext context)
         {
-            var encoding = context.BindingParameters.Find<MessageEncodingBindingElement>() ?? PipeFraming.CreateEncodingElement();
+            // The encoding element of the binding adds itself to the parameters before the transport builds.
+            var encoding = context.BindingParameters.Find<MessageEncodingBindingElement>();
             return (IChannelFactory<TChannel>)new PipeChannelFactory(context.Binding, encoding.CreateMessageEncoderFactory().Encoder);
         }
     }
