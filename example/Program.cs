@@ -26,6 +26,3 @@ Print("UpdateMetadata", api.UpdateMetadata(folder.Append("greeting.txt").ToArray
 Print("GetMetadata", api.GetMetadata(folder.Append("greeting.txt").ToArray(), "tags"));
 Print("Delete", api.Delete(folder));
 api.Close();
-
-// The keep-alive thread of ApiService never ends, so the program ends its process itself.
-Environment.Exit(0);

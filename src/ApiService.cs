@@ -137,7 +137,7 @@ namespace ZpsCOMLib
                             {
                                 // Only EndpointNotFoundException means the host is not running.
                                 // Any other exception from the ping leaves the catch, releases the
-                                // mutex, and is rethrown from the getter with api already set.
+                                // mutex, and is rethrown from the getter, which drops the client.
                                 api.Ping();
                             }
                             catch (EndpointNotFoundException)
@@ -150,9 +150,9 @@ namespace ZpsCOMLib
 
                                 // After the 200 ms initial wait, up to three reconnect attempts
                                 // are made with 500 ms between failures, about 1.7 s in all. If
-                                // every attempt fails, the loop simply ends and api still holds
-                                // the last unconnected client, which is returned and registered
-                                // anyway.
+                                // every attempt fails, the last EndpointNotFoundException is
+                                // rethrown from the getter, which drops the client, so the next
+                                // call connects again.
                                 var loops = 3;
                                 while (loops > 0)
                                 {
@@ -160,7 +160,8 @@ namespace ZpsCOMLib
                                     {
                                         // A new client is made on each attempt, because the
                                         // earlier one faulted when its ping failed and a faulted
-                                        // WCF channel cannot be reused.
+                                        // WCF channel cannot be reused; the failed one is aborted.
+                                        api.Abort();
                                         api = new WcfApiServiceClient(binding, new EndpointAddress(pipeName));
                                         api.Ping();
                                         loops = 0;
@@ -169,6 +170,10 @@ namespace ZpsCOMLib
                                     {
                                         Thread.Sleep(500);
                                         loops--;
+                                        if (loops == 0)
+                                        {
+                                            throw;
+                                        }
                                     }
                                 }
                             }
@@ -176,6 +181,7 @@ namespace ZpsCOMLib
                         finally
                         {
                             mutex.ReleaseMutex();
+                            mutex.Dispose();
                         }
 
                         // Every client is registered in the static list, and the first
@@ -185,8 +191,9 @@ namespace ZpsCOMLib
                             clients.Add(api);
                             if (pingThread == null)
                             {
-                                // The ping thread is a foreground thread that loops forever.
-                                pingThread = new Thread(() => PingThread());
+                                // The ping thread loops forever as a background thread, so it
+                                // does not keep the process alive.
+                                pingThread = new Thread(() => PingThread()) { IsBackground = true };
                                 pingThread.Start();
                             }
                         }
@@ -196,6 +203,11 @@ namespace ZpsCOMLib
                 catch (Exception ex)
                 {
                     LastError = ex.ToString();
+                    if (api != null)
+                    {
+                        api.Abort();
+                        api = null;
+                    }
                     throw;
                 }
             }
@@ -258,11 +270,16 @@ namespace ZpsCOMLib
         }
 
         /// <summary>
-        /// Unregisters and closes this instance's client. api is not checked, so calling Close
-        /// before any use, or twice, throws NullReferenceException on api.OnClose().
+        /// Unregisters and closes this instance's client. Without a client, before any use or
+        /// after a Close, there is nothing to close.
         /// </summary>
         public void Close()
         {
+            if (api == null)
+            {
+                return;
+            }
+
             lock (clients)
             {
                 clients.Remove(api);
@@ -709,6 +726,7 @@ namespace ZpsCOMLib
                 lock (History)
                 {
                     Response result;
+                    var reported = false;
                     try
                     {
                         try
@@ -729,6 +747,7 @@ namespace ZpsCOMLib
                         // DoIt get an error Response rather than an exception, apart from a
                         // failure in the pool-thread wrapper below.
                         ReportError(ex);
+                        reported = true;
                         result = OnError(ex);
                     }
 
@@ -739,9 +758,13 @@ namespace ZpsCOMLib
                         if (!result.IsOK)
                         {
                             // The error is appended to the last history entry before ReportError
-                            // runs, so the report's Request and History include the outcome.
+                            // runs, so the report's Request and History include the outcome. An
+                            // exception caught above was reported already.
                             AddResponseToHistory(result.Error.Code, result.Error.Message);
-                            ReportError(result);
+                            if (!reported)
+                            {
+                                ReportError(result);
+                            }
                         }
                     }
 
@@ -780,6 +803,7 @@ namespace ZpsCOMLib
             // managed WaitOne. The signal is always set in the finally, so the wait ends even when
             // executeAction throws.
             WaitForSingleObject(signal.SafeWaitHandle.DangerousGetHandle(), INFINITE);
+            signal.Dispose();
             return response;
         }
 
@@ -1008,7 +1032,7 @@ namespace ZpsCOMLib
 
                 if (reportedErrors.Count >= 3)
                 {
-                    reportedErrors = reportedErrors.Where(a => a.DateTime > DateTime.UtcNow.AddMinutes(-5)).ToList();
+                    reportedErrors.RemoveAll(a => a.DateTime <= DateTime.UtcNow.AddMinutes(-5));
                 }
                 if (reportedErrors.Count >= 3)
                 {

@@ -43,13 +43,9 @@ namespace ZpsCOMLib.Tests
                 Assert.Equal(ErrorCode.UnknownError, api.CreateFile(folder, "no bytes", null).Error.Code);
                 Assert.Equal(ErrorCode.UnknownError, api.CreateFile(folder, "no bytes", null).Error.Code);
 
-                // One sample from the exception itself (COM) and one from its error Response (Wcf).
-                var samples = new string[2];
-                Assert.True(lines.TryTake(out samples[0], 10000) && lines.TryTake(out samples[1], 10000));
-                Array.Sort(samples, StringComparer.Ordinal);
-                var sample = @" System\.NullReferenceException: Object reference not set to an instance of an object\. \| Request: Get\(/" + folder[0] + @"\)";
-                Assert.Matches("^ZpsX\\.CC COM" + sample + "$", samples[0]);
-                Assert.Matches("^ZpsX\\.CC Wcf" + sample + " => UnknownError", samples[1]);
+                // One sample, from the exception itself; its error Response is not sent again.
+                Assert.True(lines.TryTake(out var sample, 10000));
+                Assert.Matches(@"^ZpsX\.CC COM System\.NullReferenceException: Object reference not set to an instance of an object\. \| Request: Get\(/" + folder[0] + @"\)$", sample);
                 Assert.False(lines.TryTake(out var more, 1000), more);
             }
             finally

@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -88,6 +89,32 @@ namespace ZpsCOMLib.Tests
             fresh.Close();
             Ok<Item>(fresh.Get(In()));
             Assert.Equal(ServiceState.Ready, fresh.State);
+            var keepAlive = (Thread)typeof(ApiService).GetField("pingThread", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Assert.True(keepAlive.IsBackground);
+        }
+
+        [Fact]
+        public void AFailedConnectIsRetriedOnTheNextCall()
+        {
+            var host = Path.Combine(AppContext.BaseDirectory, "ZpsHost.exe");
+            foreach (var process in Process.GetProcessesByName("ZpsHost.exe"))
+            {
+                process.Kill();
+                process.WaitForExit();
+            }
+            File.Move(host, host + ".away");
+            var fresh = new ApiService();
+            try
+            {
+                fresh.Ping();
+                Assert.Equal(ServiceState.Error, fresh.State);
+            }
+            finally
+            {
+                File.Move(host + ".away", host);
+            }
+
+            Ok<Item>(fresh.Get(new string[0]));
         }
 
         [Fact]
