@@ -149,7 +149,7 @@ namespace ZpsCOMLib
                                 Thread.Sleep(200);
 
                                 // After the 200 ms initial wait, up to three reconnect attempts
-                                // are made with 500 ms between failures, about 1.7 s in all. If
+                                // are made with 500 ms between failures, about 1.2 s in all. If
                                 // every attempt fails, the last EndpointNotFoundException is
                                 // rethrown from the getter, which drops the client, so the next
                                 // call connects again.
@@ -168,12 +168,12 @@ namespace ZpsCOMLib
                                     }
                                     catch (EndpointNotFoundException)
                                     {
-                                        Thread.Sleep(500);
                                         loops--;
                                         if (loops == 0)
                                         {
                                             throw;
                                         }
+                                        Thread.Sleep(500);
                                     }
                                 }
                             }
