@@ -105,7 +105,7 @@ namespace ZpsCOMLib
                         // image payloads are accepted.
                         var binding = new NetNamedPipeBinding()
                         {
-                            MaxReceivedMessageSize = 2147483647,
+                            MaxReceivedMessageSize = int.MaxValue,
                             OpenTimeout = TimeSpan.MaxValue,
                             CloseTimeout = TimeSpan.MaxValue,
                             SendTimeout = TimeSpan.MaxValue,
@@ -427,7 +427,7 @@ namespace ZpsCOMLib
             return new Item()
             {
                 Id = a.Id,
-                Index = (a.Index.HasValue ? (int?)a.Index.GetValueOrDefault() : null) ?? -1,
+                Index = a.Index.GetValueOrDefault(-1),
                 DisplayName = a.DisplayName,
                 PageUrl = a.PageUrl,
                 Type = (ItemType)a.Type,
@@ -534,7 +534,7 @@ namespace ZpsCOMLib
                 throw new TryItAgainException();
             }
 
-            var b = new Response()
+            return new Response()
             {
                 Timestamp = a.Timestamp,
                 ChangeNumber = a.ChangeNumber,
@@ -544,7 +544,6 @@ namespace ZpsCOMLib
                 UICallback = ToUICallback(a.UICallback),
                 Result = a.Result
             };
-            return b;
         }
 
         public Response ToResponse(WcfService.ResponseOfCanDoIt3lbZ_Slvs a, bool throwTryItAgaing = true)
