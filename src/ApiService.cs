@@ -407,12 +407,12 @@ namespace ZpsCOMLib
                 Status = (VideoState)a.Status,
                 Length = a.Length,
                 Streams = a.Streams == null ? null :
-                a.Streams.Select(_ => new VideoStream()
+                a.Streams.Select(stream => new VideoStream()
                 {
-                    Width = _.Width,
-                    Height = _.Height,
-                    Size = _.Size,
-                    Url = _.Url,
+                    Width = stream.Width,
+                    Height = stream.Height,
+                    Size = stream.Size,
+                    Url = stream.Url,
                 }).ToArray()
             };
         }
@@ -512,10 +512,10 @@ namespace ZpsCOMLib
             return new UICallback()
             {
                 Code = (UICallbackCode)a.Code,
-                Buttons = a.Buttons.Select(_ => new UICallbackButton()
+                Buttons = a.Buttons.Select(button => new UICallbackButton()
                 {
-                    CustomOp = _.CustomOp,
-                    Text = _.Text,
+                    CustomOp = button.CustomOp,
+                    Text = button.Text,
                 }).ToArray(),
                 Path = a.Path,
                 Message = a.Message,
